@@ -176,6 +176,7 @@ namespace UnityEngine
 
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.LiveObjects<T>().ToArray();
 
+        // Loaded again when a new game has unloaded every object.
         public static T GetBuiltinResource<T>(string path) where T : Object =>
             path == "Arial.ttf" ? (_arial != null ? _arial : _arial = new Font("Arial")) as T : throw new ArgumentException("No built-in resource " + path);
     }

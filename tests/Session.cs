@@ -13,6 +13,7 @@ namespace BellControl.Tests
     {
         public const string FixedLayout = "FollowEmote = false\nLayoutRevision = 4\n";
         private readonly StringWriter _output = new StringWriter();
+        private readonly Game _game;
 
         public Session(string settings = null)
         {
@@ -23,16 +24,14 @@ namespace BellControl.Tests
                 File.WriteAllText(SettingsPath, "[Appearance]\n" + settings);
             }
             Console.SetOut(_output);
-            Game = new Game();
+            _game = new Game();
         }
 
         public static string SettingsPath => "BepInEx/config/dev.stonewards.bellcontrol.cfg";
 
-        public Game Game { get; }
-
         public string Run(params string[] commands)
         {
-            foreach (string command in commands) Game.Run(command);
+            foreach (string command in commands) _game.Run(command);
             return _output.ToString();
         }
     }

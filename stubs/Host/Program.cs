@@ -89,7 +89,7 @@ namespace BellControlHost
                 case "emote 4": ShowEmote(new Rect(numbers[0], numbers[1], numbers[2], numbers[3])); break;
                 case "emote hide": if (_emoteBadge != null) _emoteBadge.style.display = DisplayStyle.None; break;
                 case "wait 1": for (int i = (int)Math.Round(numbers[0] / FrameSeconds); i > 1; i--) Frame(); break;
-                case string font when words.Length == 2 && words[0] == "font": new Font(words[1]); break;
+                case var _ when words.Length == 2 && words[0] == "font": new Font(words[1]); break;
                 case "panel 0": Console.WriteLine(DescribePanel()); break;
                 case "quit 0": UnityEngine.Object.Destroy(_loader); return false;
                 default: Console.WriteLine(Usage); return true;
