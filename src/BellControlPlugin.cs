@@ -224,13 +224,15 @@ namespace StonewardsBellControl
 
         /// <summary>
         /// The target is the server-side invoke method for the ring command, so the check runs
-        /// where the command executes. Returning false skips the original.
+        /// where the command executes. Returning false skips the original. The host's own commands
+        /// arrive on its local connection and always run.
         /// </summary>
         [HarmonyPatch(typeof(Bell), "InvokeUserCode_CmdTryRing__FirstPersonController")]
         private static class GuestBellRingPatch
         {
             [HarmonyPrefix]
-            private static bool Prefix() => !NetworkServer.active || GuestsMayRing;
+            private static bool Prefix(NetworkConnectionToClient senderConnection) =>
+                !NetworkServer.active || GuestsMayRing || senderConnection == NetworkServer.localConnection;
         }
 
         /// <summary>
@@ -241,7 +243,8 @@ namespace StonewardsBellControl
         private static class GuestBellAnimationPatch
         {
             [HarmonyPrefix]
-            private static bool Prefix() => !NetworkServer.active || GuestsMayRing;
+            private static bool Prefix(NetworkConnectionToClient senderConnection) =>
+                !NetworkServer.active || GuestsMayRing || senderConnection == NetworkServer.localConnection;
         }
 
         private void OnDestroy()

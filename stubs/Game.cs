@@ -3,6 +3,7 @@
 // menus.
 using System;
 using System.Runtime.CompilerServices;
+using Mirror;
 using UnityEngine;
 
 public class Bell : MonoBehaviour
@@ -12,14 +13,14 @@ public class Bell : MonoBehaviour
 
     // Kept out of line so that Harmony's prefix always runs.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void InvokeUserCode_CmdTryRing__FirstPersonController()
+    public void InvokeUserCode_CmdTryRing__FirstPersonController(NetworkConnectionToClient senderConnection)
     {
         Rings++;
         Console.WriteLine("The bell rings.");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void InvokeUserCode_CmdStartAnimation__FirstPersonController()
+    public void InvokeUserCode_CmdStartAnimation__FirstPersonController(NetworkConnectionToClient senderConnection)
     {
         Swings++;
         Console.WriteLine("The bell swings.");

@@ -22,8 +22,8 @@ namespace BellControl.Tests
         [Fact]
         public void BellGateSkipsGuestRingsUntilTheHostAllowsThem()
         {
-            string output = new Session().Run("host", "ring", "key F8", "ring");
-            Assert.Matches("did not ring and did not swing[\\s\\S]*The bell rings.\nThe bell swings.\nbell rang and swung", output);
+            string output = new Session().Run("host", "ring", "ring host", "key F8", "ring");
+            Assert.Matches("did not ring and did not swing\nThe bell rings.\nThe bell swings.\nbell rang and swung\n.*ENABLED.*\nThe bell rings.\nThe bell swings.\nbell rang and swung", output);
         }
 
         [Fact]

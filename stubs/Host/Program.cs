@@ -31,7 +31,7 @@ namespace BellControlHost
     public sealed class Game
     {
         private const float FrameSeconds = 1f / 60f;
-        private const string Usage = "usage: host | server | client | offline | play | key F8 | cursor free|locked | click | ring"
+        private const string Usage = "usage: host | server | client | offline | play | key F8 | cursor free|locked | click | ring [host]"
             + " | screen W H | emote X Y W H | emote hide | font NAME | wait S | panel | quit";
 
         private readonly GameObject _loader;
@@ -49,7 +49,7 @@ namespace BellControlHost
             Cursor.lockState = CursorLockMode.None;
             Time.unscaledTime = 0f;
             Keyboard.current = new Keyboard();
-            NetworkServer.active = NetworkClient.active = false;
+            SetNetwork(false, false);
             InputManager.Instance = null;
             _bell = new GameObject("Bell").AddComponent<Bell>();
 
@@ -84,7 +84,8 @@ namespace BellControlHost
                 case "cursor free": SetCursor(true); break;
                 case "cursor locked": SetCursor(false); break;
                 case "click 0": Console.WriteLine(Click() ? "click landed" : "click missed"); break;
-                case "ring 0": Ring(); break;
+                case "ring 0": Ring(new NetworkConnectionToClient()); break;
+                case "ring host": Ring(NetworkServer.localConnection); break;
                 case "screen 2": Screen.width = (int)numbers[0]; Screen.height = (int)numbers[1]; break;
                 case "emote 4": ShowEmote(new Rect(numbers[0], numbers[1], numbers[2], numbers[3])); break;
                 case "emote hide": if (_emoteBadge != null) _emoteBadge.style.display = DisplayStyle.None; break;
@@ -109,6 +110,7 @@ namespace BellControlHost
         {
             NetworkServer.active = server;
             NetworkClient.active = client;
+            NetworkServer.localConnection = server && client ? new NetworkConnectionToClient() : null;
         }
 
         private static void SetCursor(bool free)
@@ -117,12 +119,12 @@ namespace BellControlHost
             Cursor.lockState = free ? CursorLockMode.None : CursorLockMode.Locked;
         }
 
-        /// <summary>The server runs a guest's ring command and its bell animation command.</summary>
-        private void Ring()
+        /// <summary>The server runs a ring command and its bell animation command from a guest's or the host's connection.</summary>
+        private void Ring(NetworkConnectionToClient sender)
         {
             int rings = _bell.Rings, swings = _bell.Swings;
-            _bell.InvokeUserCode_CmdTryRing__FirstPersonController();
-            _bell.InvokeUserCode_CmdStartAnimation__FirstPersonController();
+            _bell.InvokeUserCode_CmdTryRing__FirstPersonController(sender);
+            _bell.InvokeUserCode_CmdStartAnimation__FirstPersonController(sender);
             Console.WriteLine("bell " + (_bell.Rings > rings ? "rang" : "did not ring") + " and " + (_bell.Swings > swings ? "swung" : "did not swing"));
         }
 
